@@ -12,10 +12,12 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency(string dependencyGUID, DependencyFlags flags) : Attribute
+    public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; } = dependencyGUID;
-        public DependencyFlags Flags { get; } = flags;
+        /* The host loads the dependencies first; nothing reads them here */
+        public BepInDependency(string dependencyGUID, DependencyFlags flags)
+        {
+        }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
