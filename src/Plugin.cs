@@ -51,7 +51,7 @@ public partial class Plugin : BaseUnityPlugin
         Log.LogInfo($"Plugin {Name} is loaded!");
     }
 
-    private void UpdateLayers(Scene arg0, LoadSceneMode arg1)
+    private void UpdateLayers(Scene scene, LoadSceneMode mode)
     {
         var all = Resources.FindObjectsOfTypeAll<UniversalRendererData>();
         foreach (var urd in all)
@@ -136,31 +136,31 @@ public partial class Plugin : BaseUnityPlugin
         }
     }
 
-    private void LoadCameraFixMaterials(PeakBundle obj)
+    private void LoadCameraFixMaterials(PeakBundle bundle)
     {
         /* Camera materials */
-        _newCameraMaterialList.Add("Mat.3", LoadMaterial(obj, "NewCameraBody.mat"));
-        _newCameraMaterialList.Add("Mat.2", LoadMaterial(obj, "NewCameraFrame.mat"));
-        _newCameraMaterialList.Add("Mat.5", LoadMaterial(obj, "NewCameraRecord.mat"));
-        _newCameraMaterialList.Add("Mat", LoadMaterial(obj, "NewCameraLens.mat"));
-        _newCameraMaterialList.Add("Mat.4", LoadMaterial(obj, "NewCameraFlash.mat"));
-        _newCameraMaterialList.Add("FindMeLight", LoadMaterial(obj, "NewCameraFindMe.mat"));
+        _newCameraMaterialList.Add("Mat.3", LoadMaterial(bundle, "NewCameraBody.mat"));
+        _newCameraMaterialList.Add("Mat.2", LoadMaterial(bundle, "NewCameraFrame.mat"));
+        _newCameraMaterialList.Add("Mat.5", LoadMaterial(bundle, "NewCameraRecord.mat"));
+        _newCameraMaterialList.Add("Mat", LoadMaterial(bundle, "NewCameraLens.mat"));
+        _newCameraMaterialList.Add("Mat.4", LoadMaterial(bundle, "NewCameraFlash.mat"));
+        _newCameraMaterialList.Add("FindMeLight", LoadMaterial(bundle, "NewCameraFindMe.mat"));
         /* Camera screen */
-        _newCameraMaterialList.Add("_ScreenMat", LoadMaterial(obj, "NewCameraViewfinder.mat"));
+        _newCameraMaterialList.Add("_ScreenMat", LoadMaterial(bundle, "NewCameraViewfinder.mat"));
         /* TV materials */
-        _newCameraMaterialList.Add("TV_Body", LoadMaterial(obj, "NewTVBody.mat"));
+        _newCameraMaterialList.Add("TV_Body", LoadMaterial(bundle, "NewTVBody.mat"));
         /* Pillow materials */
-        _newCameraMaterialList.Add("Pillow1", LoadMaterial(obj, "NewPillow1.mat"));
-        _newCameraMaterialList.Add("Pillow2", LoadMaterial(obj, "NewPillow2.mat"));
-        _newCameraMaterialList.Add("Pillow3", LoadMaterial(obj, "NewPillow3.mat"));
-        _newCameraMaterialList.Add("Pillow4", LoadMaterial(obj, "NewPillow4.mat"));
+        _newCameraMaterialList.Add("Pillow1", LoadMaterial(bundle, "NewPillow1.mat"));
+        _newCameraMaterialList.Add("Pillow2", LoadMaterial(bundle, "NewPillow2.mat"));
+        _newCameraMaterialList.Add("Pillow3", LoadMaterial(bundle, "NewPillow3.mat"));
+        _newCameraMaterialList.Add("Pillow4", LoadMaterial(bundle, "NewPillow4.mat"));
         /* Sherbert box materials */
-        _newCameraMaterialList.Add("Box", LoadMaterial(obj, "NewBox.mat"));
+        _newCameraMaterialList.Add("Box", LoadMaterial(bundle, "NewBox.mat"));
         /* Tape replacement for decal fix */
-        _newCameraMaterialList.Add("Tape", LoadMaterial(obj, "NewTape.mat"));
-        _newCameraMaterialList.Add("Material.001", LoadMaterial(obj, "NewTape.mat"));
-        _newCameraMaterialList.Add("decal", LoadMaterial(obj, "NewTapeDecal.mat"));
-        _newCameraMaterialList.Add("hamisdecal", LoadMaterial(obj, "NewTapeHamisDecal.mat"));
+        _newCameraMaterialList.Add("Tape", LoadMaterial(bundle, "NewTape.mat"));
+        _newCameraMaterialList.Add("Material.001", LoadMaterial(bundle, "NewTape.mat"));
+        _newCameraMaterialList.Add("decal", LoadMaterial(bundle, "NewTapeDecal.mat"));
+        _newCameraMaterialList.Add("hamisdecal", LoadMaterial(bundle, "NewTapeHamisDecal.mat"));
 
         Log.LogInfo($"Loaded {_newCameraMaterialList.Count} materials.");
 
@@ -173,7 +173,7 @@ public partial class Plugin : BaseUnityPlugin
         {
             Log.LogInfo("Waiting for the prefab to load...");
 
-            BundleLoader.OnBundleLoaded += bundle => { PatchPeakThingsItems(); };
+            BundleLoader.OnBundleLoaded += loadedBundle => { PatchPeakThingsItems(); };
         }
     }
 
@@ -252,9 +252,9 @@ public partial class Plugin : BaseUnityPlugin
 
     private void OptimizePeakThingsItems()
     {
-        foreach (var itemName in Evaisa.PeakThings.PeakThings.Instance.prefabs)
+        foreach (var prefab in Evaisa.PeakThings.PeakThings.Instance.prefabs)
         {
-            if (Evaisa.PeakThings.PeakThings.Instance.prefabs.TryGetValue(itemName.Key, out var item) && item is not null &&
+            if (Evaisa.PeakThings.PeakThings.Instance.prefabs.TryGetValue(prefab.Key, out var item) && item is not null &&
                 item.TryGetComponent<Item>(out var itemComponent) && itemComponent is not null)
             {
                 var cleanupHelper = item.GetOrAddComponent<PhotonCleanupHelper>();
@@ -448,16 +448,16 @@ public partial class Plugin : BaseUnityPlugin
                         out var camera) && camera is not null &&
                     camera.TryGetComponent<VideoCamera>(out var vidc) && vidc is not null)
                 {
-                    var duplicatedFogQuad = Instantiate(quad.gameObject);
+                    var duplicatedQuad = Instantiate(quad.gameObject);
 
-                    UpgradeCameraQuad(duplicatedFogQuad, vidc);
+                    UpgradeCameraQuad(duplicatedQuad, vidc);
                     UpdateCullingMasks(vidc);
 
                     if (initialCamera != null)
                     {
-                        var duplicatedFogQuad2 = Instantiate(quad.gameObject);
+                        var duplicatedQuad2 = Instantiate(quad.gameObject);
 
-                        UpgradeCameraQuad(duplicatedFogQuad2, initialCamera);
+                        UpgradeCameraQuad(duplicatedQuad2, initialCamera);
                         UpdateCullingMasks(initialCamera);
                     }
 
@@ -481,16 +481,16 @@ public partial class Plugin : BaseUnityPlugin
                         out var camera) && camera is not null &&
                     camera.TryGetComponent<VideoCamera>(out var vidc) && vidc is not null)
                 {
-                    var duplicatedFogQuad = Instantiate(quad.gameObject);
+                    var duplicatedQuad = Instantiate(quad.gameObject);
 
-                    UpgradeCameraQuad(duplicatedFogQuad, vidc);
+                    UpgradeCameraQuad(duplicatedQuad, vidc);
                     UpdateCullingMasks(vidc);
 
                     if (initialCamera != null)
                     {
-                        var duplicatedFogQuad2 = Instantiate(quad.gameObject);
+                        var duplicatedQuad2 = Instantiate(quad.gameObject);
 
-                        UpgradeCameraQuad(duplicatedFogQuad2, initialCamera);
+                        UpgradeCameraQuad(duplicatedQuad2, initialCamera);
                         UpdateCullingMasks(initialCamera);
                     }
 
