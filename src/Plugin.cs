@@ -4,6 +4,7 @@ using UnityEngine;
 using PEAKLib.Core;
 using UnityEngine.Rendering.Universal;
 using System.Collections.Generic;
+using System.Linq;
 using Evaisa.PeakThings.MonoBehaviours;
 using Evaisa.PeakThings;
 using UnityEngine.SceneManagement;
@@ -213,7 +214,6 @@ public partial class Plugin : BaseUnityPlugin
 
     private void ReplaceTapeMaterials(GameObject tape)
     {
-        var item = tape.GetComponent<Item>();
         foreach (var rend in tape.GetComponentsInChildren<Renderer>(true))
         {
             var matList = rend.materials;
@@ -257,7 +257,7 @@ public partial class Plugin : BaseUnityPlugin
             if (Evaisa.PeakThings.PeakThings.Instance.prefabs.TryGetValue(prefab.Key, out var item) && item is not null &&
                 item.TryGetComponent<Item>(out var itemComponent) && itemComponent is not null)
             {
-                var cleanupHelper = item.GetOrAddComponent<PhotonCleanupHelper>();
+                item.GetOrAddComponent<PhotonCleanupHelper>();
                 var optimizer = item.GetOrAddComponent<ItemOptimizer>();
                 optimizer.item = itemComponent;
                 HashSet<Renderer> renderersToAdd = new();
@@ -271,18 +271,8 @@ public partial class Plugin : BaseUnityPlugin
                     }
                 }
 
-                {
-                    var i = 0;
-                    var array = new Renderer[renderersToAdd.Count];
-                    foreach (var rend in renderersToAdd)
-                    {
-                        array[i] = rend;
-                        i++;
-                    }
-
-                    itemComponent.addtlRenderers = array;
-                    Log.LogInfo($"Optimized {itemComponent.name}");
-                }
+                itemComponent.addtlRenderers = renderersToAdd.ToArray();
+                Log.LogInfo($"Optimized {itemComponent.name}");
             }
         }
     }
