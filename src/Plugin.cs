@@ -41,7 +41,7 @@ public partial class Plugin : BaseUnityPlugin
 
     private void Awake()
     {
-        Log = base.Logger;
+        Log = Logger;
 
         BundleLoader.LoadBundleWithName(this, "camerafix.peakbundle", LoadCameraFixMaterials);
 
@@ -566,7 +566,7 @@ public partial class Plugin : BaseUnityPlugin
     }
 
     /// <summary>
-    /// Calculate the intensity multipleirs based on the color's absolute value.
+    /// Calculate the intensity multipliers based on the color's absolute value.
     /// Black color will result in a multiplier increase, value close to white will result in no increase.
     /// </summary>
     private float CalculateIntensityAdjustments(Material mat)
